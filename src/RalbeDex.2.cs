@@ -21,7 +21,7 @@ namespace RalbeDex
             Task.Run(() => {
                 string balanceText = null, todayUsedText = null;
                 Runspace rs = RunspaceFactory.CreateRunspace();
-                rs.ApartmentState = System.Threading.ApartmentState.STA;
+                ((dynamic)rs).ApartmentState = System.Threading.ApartmentState.STA;
                 PowerShell ps = PowerShell.Create();
                 try {
                     rs.Open(); ps.Runspace = rs;

@@ -42,6 +42,11 @@ namespace RalbeDex
             return key;
         }
 
+        public static string T(string key, params object[] args)
+        {
+            return string.Format(T(key), args);
+        }
+
         private static readonly Dictionary<string, string> ZhCN = new Dictionary<string, string>
         {
             { "MenuSkillsButton", "🔮  技能" },
@@ -84,6 +89,15 @@ namespace RalbeDex
             { "TrayRelogin", "重新登录" },
             { "TrayRestartService", "重启服务" },
             { "TrayFaultRecovery", "故障恢复" },
+            { "SkillsUpdateAvailableTitle", "技能包有更新" },
+            { "SkillsUpdateAvailableMessage", "发现新版技能包 {0}，是否立即更新？" },
+            { "UpdateNow", "立即更新" },
+            { "InfoTitle", "提示" },
+            { "WarnTitle", "警告" },
+            { "TrayUpdateStartedMessage", "已通知托盘程序开始更新，请稍候。" },
+            { "TrayNotRunningMessage", "托盘程序未运行，无法执行该操作，请先启动 DorneLia。" },
+            { "LoginHint", "登录 DorneLia 账号后即可使用模型与余额功能" },
+            { "LoginStartFailed", "无法打开登录页面：{0}" },
             { "MenuChannelsButton", "⚙️  渠道配置" },
             { "ChannelQuickFeishu", "飞书/Lark" },
             { "ChannelQuickFeishuDesc", "扫码自动配置飞书机器人（推荐）" },
@@ -266,6 +280,15 @@ namespace RalbeDex
             { "TrayRelogin", "重新登入" },
             { "TrayRestartService", "重新啟動服務" },
             { "TrayFaultRecovery", "故障恢復" },
+            { "SkillsUpdateAvailableTitle", "技能包有更新" },
+            { "SkillsUpdateAvailableMessage", "發現新版技能包 {0}，是否立即更新？" },
+            { "UpdateNow", "立即更新" },
+            { "InfoTitle", "提示" },
+            { "WarnTitle", "警告" },
+            { "TrayUpdateStartedMessage", "已通知托盤程式開始更新，請稍候。" },
+            { "TrayNotRunningMessage", "托盤程式未運行，無法執行該操作，請先啟動 DorneLia。" },
+            { "LoginHint", "登入 DorneLia 帳號後即可使用模型與餘額功能" },
+            { "LoginStartFailed", "無法打開登入頁面：{0}" },
             { "MenuChannelsButton", "⚙️  渠道設定" },
             { "ChannelQuickFeishu", "飛書/Lark" },
             { "ChannelQuickFeishuDesc", "掃碼自動設定飛書機器人（推薦）" },
@@ -457,6 +480,15 @@ namespace RalbeDex
             { "TrayRelogin", "Re-login" },
             { "TrayRestartService", "Restart Service" },
             { "TrayFaultRecovery", "Fault Recovery" },
+            { "SkillsUpdateAvailableTitle", "Skills Update Available" },
+            { "SkillsUpdateAvailableMessage", "A new skills package {0} is available. Update now?" },
+            { "UpdateNow", "Update Now" },
+            { "InfoTitle", "Info" },
+            { "WarnTitle", "Warning" },
+            { "TrayUpdateStartedMessage", "The tray program has started the update. Please wait." },
+            { "TrayNotRunningMessage", "The tray program is not running. Please start DorneLia first." },
+            { "LoginHint", "Sign in to your DorneLia account to use models and balance" },
+            { "LoginStartFailed", "Failed to open the sign-in page: {0}" },
             { "MenuChannelsButton", "⚙️  Channels" },
             { "ChannelQuickFeishu", "Feishu/Lark" },
             { "ChannelQuickFeishuDesc", "Auto configure Feishu bot with QR sign-in" },

@@ -199,7 +199,7 @@ namespace RalbeDex
             }
 
             var rs = RunspaceFactory.CreateRunspace();
-            rs.ApartmentState = System.Threading.ApartmentState.STA;
+            ((dynamic)rs).ApartmentState = System.Threading.ApartmentState.STA;
             rs.Open();
             var ps = PowerShell.Create();
             ps.Runspace = rs;
