@@ -8,14 +8,6 @@ namespace RalbeDex
 {
     public partial class MainWindow : Window
     {
-        private void OnModelSelectionChanged() { throw new NotImplementedException("area D"); }
-        private void OpenTopup() { throw new NotImplementedException("area D"); }
-        private void OpenInvite() { throw new NotImplementedException("area D"); }
-        private void OpenMessageCenter() { throw new NotImplementedException("area D"); }
-        private void StartMessagePolling() { throw new NotImplementedException("area D"); }
-        void StartBalanceRefreshTimer() { throw new NotImplementedException("area D"); }
-        private void OpenFaultRecoveryDialog() { throw new NotImplementedException("area E"); }
-        void UpdateRecoveryStateFile() { throw new NotImplementedException("area E"); }
         private void OpenChannelTypePicker() { throw new NotImplementedException("area F"); }
         private string NormalizePhoneForAllowlist(string raw) { throw new NotImplementedException("area F"); }
         private bool SaveWhatsAppAllowlistConfig(string phone) { throw new NotImplementedException("area F"); }
