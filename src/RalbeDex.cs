@@ -243,6 +243,8 @@ namespace RalbeDex
             { "ChannelLoginRestartAfterSuccess", "扫码成功，正在自动重启服务..." },
             { "ChannelLoginRestartAfterSuccessDone", "扫码成功，已自动触发重启" },
             { "ChannelLoginRestartAfterSuccessFailed", "扫码成功，但自动重启失败，请手动重启服务" },
+            { "ChannelLoginRetry", "重试" },
+            { "DialogClose", "关闭" },
             { "TrayExit", "退   出" }
         };
 
@@ -434,6 +436,8 @@ namespace RalbeDex
             { "ChannelLoginRestartAfterSuccess", "掃碼成功，正在自動重新啟動服務..." },
             { "ChannelLoginRestartAfterSuccessDone", "掃碼成功，已自動觸發重新啟動" },
             { "ChannelLoginRestartAfterSuccessFailed", "掃碼成功，但自動重新啟動失敗，請手動重新啟動服務" },
+            { "ChannelLoginRetry", "重試" },
+            { "DialogClose", "關閉" },
             { "TrayExit", "退   出" }
         };
 
@@ -634,6 +638,8 @@ namespace RalbeDex
             { "ChannelLoginRestartAfterSuccess", "Login succeeded, restarting service automatically..." },
             { "ChannelLoginRestartAfterSuccessDone", "Login succeeded, service restart triggered" },
             { "ChannelLoginRestartAfterSuccessFailed", "Login succeeded, but failed to restart service automatically. Please restart manually." },
+            { "ChannelLoginRetry", "Retry" },
+            { "DialogClose", "Close" },
             { "TrayExit", "Exit" }
         };
     }
