@@ -131,6 +131,7 @@ namespace RalbeDex
                 byte[] added;
                 using (var fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 {
+                    if (fs.Length < offset) offset = 0; // 日志被轮转或截断，从头读
                     if (fs.Length <= offset) continue;
                     fs.Seek(offset, SeekOrigin.Begin);
                     added = new byte[fs.Length - offset];

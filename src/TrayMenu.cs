@@ -123,7 +123,9 @@ namespace RalbeDex
                 Left = Math.Min(x, wa.Right - w - 4);
                 Top  = Math.Max(wa.Top + 4, Math.Min(y - h - 4, wa.Bottom - h - 4));
             };
-            Deactivated += (s, e) => this.Close();
+            bool closing = false;
+            Closing += (s, e) => closing = true;
+            Deactivated += (s, e) => { if (!closing) this.Close(); };
             SourceInitialized += (s, e) =>
             {
                 // 激活自身并抢占焦点，使 Deactivated 能正确触发
@@ -250,10 +252,12 @@ namespace RalbeDex
                 string mp = System.IO.Path.Combine(dir, "agents", "main", "agent", "models.json");
                 if (!System.IO.File.Exists(mp)) return "";
                 string json = System.IO.File.ReadAllText(mp);
-                var psp = PowerShell.Create();
-                psp.AddScript("param($j) try { (($j|ConvertFrom-Json).providers.'custom-dornelia'.apiKey) } catch { '' }").AddParameter("j", json);
-                var out_ = psp.Invoke();
-                if (out_.Count > 0 && out_[0] != null) return out_[0].ToString();
+                using (var psp = PowerShell.Create())
+                {
+                    psp.AddScript("param($j) try { (($j|ConvertFrom-Json).providers.'custom-dornelia'.apiKey) } catch { '' }").AddParameter("j", json);
+                    var out_ = psp.Invoke();
+                    if (out_.Count > 0 && out_[0] != null) return out_[0].ToString();
+                }
             }
             catch { }
             return "";

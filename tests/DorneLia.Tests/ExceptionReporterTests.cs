@@ -81,6 +81,20 @@ namespace DorneLia.Tests
         }
 
         [Fact]
+        public void RotatedShorterLogIsReadFromStart()
+        {
+            using (new ExceptionReporter(_config, _buffer))
+            {
+                File.WriteAllText(_log, "Failed to load plugin x\n");
+                HttpListenerContext ctx = NextRequest();
+                string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                Answer(ctx, 200);
+                var payload = new JavaScriptSerializer().Deserialize<ErrorReportPayload>(body);
+                Assert.Equal("Failed to load plugin x", Assert.Single(payload.events).message);
+            }
+        }
+
+        [Fact]
         public void FailedUploadKeepsEventsInBuffer()
         {
             using (new ExceptionReporter(_config, _buffer))
