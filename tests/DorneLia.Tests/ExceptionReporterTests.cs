@@ -53,6 +53,13 @@ namespace DorneLia.Tests
             return task.Result;
         }
 
+        private ErrorReportPayload ReadPayload(HttpListenerContext ctx)
+        {
+            string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
+            Answer(ctx, 200);
+            return new JavaScriptSerializer().Deserialize<ErrorReportPayload>(body);
+        }
+
         private static void Answer(HttpListenerContext ctx, int status)
         {
             ctx.Response.StatusCode = status;
@@ -67,9 +74,7 @@ namespace DorneLia.Tests
                 string line = "2026-12-01T10:00:00Z listen EADDRINUSE: address already in use 127.0.0.1:8789\n";
                 File.AppendAllText(_log, line + line);
                 HttpListenerContext ctx = NextRequest();
-                string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                Answer(ctx, 200);
-                var payload = new JavaScriptSerializer().Deserialize<ErrorReportPayload>(body);
+                ErrorReportPayload payload = ReadPayload(ctx);
                 Assert.Equal("POST", ctx.Request.HttpMethod);
                 Assert.False(string.IsNullOrEmpty(payload.session_id));
                 Assert.False(string.IsNullOrEmpty(payload.device_id));
@@ -86,10 +91,7 @@ namespace DorneLia.Tests
             using (new ExceptionReporter(_config, _buffer))
             {
                 File.WriteAllText(_log, "Failed to load plugin x\n");
-                HttpListenerContext ctx = NextRequest();
-                string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                Answer(ctx, 200);
-                var payload = new JavaScriptSerializer().Deserialize<ErrorReportPayload>(body);
+                ErrorReportPayload payload = ReadPayload(NextRequest());
                 Assert.Equal("Failed to load plugin x", Assert.Single(payload.events).message);
             }
         }
