@@ -52,22 +52,22 @@ namespace RalbeDex
             ExceptionReporter reporter = null;
             // ── Tray menu process mode ──
             // Separate process so Win11 taskband doesn't gate its window.
-            // Args: --tray-menu <x> <y> <webLoopbackBlocked> <uiUrl> <isMacOS>
+            // Args: --tray-menu <x> <y> <running> <username> <hasBackup>
             if (args.Length >= 3 && args[0] == "--tray-menu")
             {
                 double x = 0, y = 0;
                 double.TryParse(args[1], out x);
                 double.TryParse(args[2], out y);
-                bool blocked = args.Length >= 4 && args[3] == "true";
-                string uiUrl = args.Length >= 5 ? args[4] : "";
-                bool isMacOS = args.Length >= 6 && args[5] == "true";
-                string wvDir = Path.GetTempPath();
+                bool running = args.Length >= 4 && args[3] == "true";
+                string username = args.Length >= 5 ? args[4] : "";
+                bool hasBackup = args.Length >= 6 && args[5] == "true";
+                string signalDir = Path.GetTempPath();
                 bool isDark = false;
                 try { isDark = Microsoft.Win32.Registry.GetValue(
                     "HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize",
                     "AppsUseLightTheme", 1).Equals(0); } catch {}
                 var app = new App();
-                app.Run(new TrayMenuWindow(x, y, blocked, uiUrl, wvDir, isDark, isMacOS));
+                app.Run(new TrayMenuWindow(x, y, running, username, signalDir, isDark, hasBackup));
                 return;
             }
 
@@ -144,10 +144,10 @@ namespace RalbeDex
 
             // Create App BEFORE MainWindow so Application.Current is set and
             // the first-show animation hook can find its MainWindow target.
-            var app_ = new App();
-            try { reporter = RalbeDex.ExceptionReporter.Start(app_); } catch {}
+            var mainApp = new App();
+            try { reporter = RalbeDex.ExceptionReporter.Start(mainApp); } catch {}
             try {
-                app_.Run(new MainWindow(url, wv2data));
+                mainApp.Run(new MainWindow(url, wv2data));
             } finally {
                 try { reporter?.Dispose(); } catch {}
             }
